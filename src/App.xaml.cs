@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WpfMassSpectrumViewer
+{
+    public partial class App : Application
+    {
+    }
+}
