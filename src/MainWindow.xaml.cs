@@ -384,12 +384,22 @@ namespace WpfMassSpectrumViewer
 
         private void DgPrecursors_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (dgPrecursors.SelectedItem != null)
+            {
+                dgTargets.SelectedItem = null;
+            }
+
             btnUseSelectedPrecursorAsXic.IsEnabled = GetSelectedPrecursorGroup() != null;
             btnJumpToSelectedTarget.IsEnabled = GetSelectedPrecursorGroup() != null;
         }
 
         private void DgTargets_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (dgTargets.SelectedItem != null)
+            {
+                dgPrecursors.SelectedItem = null;
+            }
+
             btnUseSelectedPrecursorAsXic.IsEnabled = GetSelectedPrecursorGroup() != null;
             btnJumpToSelectedTarget.IsEnabled = GetSelectedPrecursorGroup() != null;
         }
