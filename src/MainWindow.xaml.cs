@@ -326,7 +326,7 @@ namespace WpfMassSpectrumViewer
             if (_displayScans.Count > 0)
             {
                 int index = FindNearestDisplayIndexByScanIndex(group.RepresentativeScanIndex);
-                SetCurrentDisplayIndex(index, resetSpectrumRange: false);
+                SetCurrentDisplayIndex(index, resetSpectrumRange: true);
             }
 
             txtStatus.Text = $"前駆体 {group.PrecursorMz:0.####} ({group.PolarityLabel}) の代表 {group.ScanTypeLabel} scan へ移動しました。";
