@@ -730,7 +730,7 @@ namespace WpfMassSpectrumViewer
 
             var clusters = ClusterScansByPrecursor(candidateScans, precursorTol);
 
-            int target = 1;
+            int rank = 1;
             foreach (var cluster in clusters)
             {
                 var representative = cluster.OrderByDescending(s => s.TotalIntensity).First();
@@ -771,7 +771,7 @@ namespace WpfMassSpectrumViewer
 
                 _targetCandidates.Add(new TargetCandidateInfo
                 {
-                    Rank = target++,
+                    Rank = rank++,
                     ScanTypeLabel = group.ScanTypeLabel,
                     PolarityLabel = group.PolarityLabel,
                     PrecursorMz = group.PrecursorMz,
