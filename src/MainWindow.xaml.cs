@@ -1143,15 +1143,15 @@ namespace WpfMassSpectrumViewer
                 return;
             }
 
-            double leftActual = 60.0;
-            double topActual = 15.0;
-            double rightActual = 20.0;
-            double bottomActual = 36.0;
+            double leftMargin = 60.0;
+            double topMargin = 15.0;
+            double rightMargin = 20.0;
+            double bottomMargin = 36.0;
 
-            double actualW = Math.Max(1, ticCanvas.ActualWidth - leftActual - rightActual);
-            double actualH = Math.Max(1, ticCanvas.ActualHeight - topActual - bottomActual);
+            double plotWidth = Math.Max(1, ticCanvas.ActualWidth - leftMargin - rightMargin);
+            double plotHeight = Math.Max(1, ticCanvas.ActualHeight - topMargin - bottomMargin);
 
-            _ticPlotRect = new Rect(leftActual, topActual, actualW, actualH);
+            _ticPlotRect = new Rect(leftMargin, topMargin, plotWidth, plotHeight);
 
             bool useXic = GetSelectedChromModeText() == "XIC";
             double mz = 0;
@@ -1254,15 +1254,15 @@ namespace WpfMassSpectrumViewer
                 return;
             }
 
-            double leftActual = 60.0;
-            double topActual = 15.0;
-            double rightActual = 20.0;
-            double bottomActual = 36.0;
+            double leftMargin = 60.0;
+            double topMargin = 15.0;
+            double rightMargin = 20.0;
+            double bottomMargin = 36.0;
 
-            double actualW = Math.Max(1, spectrumCanvas.ActualWidth - leftActual - rightActual);
-            double actualH = Math.Max(1, spectrumCanvas.ActualHeight - topActual - bottomActual);
+            double plotWidth = Math.Max(1, spectrumCanvas.ActualWidth - leftMargin - rightMargin);
+            double plotHeight = Math.Max(1, spectrumCanvas.ActualHeight - topMargin - bottomMargin);
 
-            _spectrumPlotRect = new Rect(leftActual, topActual, actualW, actualH);
+            _spectrumPlotRect = new Rect(leftMargin, topMargin, plotWidth, plotHeight);
 
             double mzMin = GetSpectrumMzMin(scan);
             double mzMax = GetSpectrumMzMax(scan);
