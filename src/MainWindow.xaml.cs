@@ -1472,15 +1472,15 @@ namespace WpfMassSpectrumViewer
                 return 0;
             }
 
-            double full = _displayScans.First().RtMin;
+            double first = _displayScans.First().RtMin;
             double last = _displayScans.Last().RtMin;
 
             if (!_ticZoomMinRt.HasValue)
             {
-                return full;
+                return first;
             }
 
-            return Math.Clamp(_ticZoomMinRt.Value, full, last);
+            return Math.Clamp(_ticZoomMinRt.Value, first, last);
         }
 
         private double GetTicVisibleMaxRt()
@@ -1490,7 +1490,7 @@ namespace WpfMassSpectrumViewer
                 return 1;
             }
 
-            double full = _displayScans.First().RtMin;
+            double first = _displayScans.First().RtMin;
             double last = _displayScans.Last().RtMin;
 
             if (!_ticZoomMaxRt.HasValue)
@@ -1498,7 +1498,7 @@ namespace WpfMassSpectrumViewer
                 return last;
             }
 
-            return Math.Clamp(_ticZoomMaxRt.Value, full, last);
+            return Math.Clamp(_ticZoomMaxRt.Value, first, last);
         }
 
         private void SelectNearestScanByRt(double rt)
