@@ -536,8 +536,7 @@ namespace WpfMassSpectrumViewer
                 return;
             }
 
-            var end = e.GetPosition(ticCanvas);
-            FinishTicDrag(end);
+            FinishTicDrag(e.GetPosition(ticCanvas));
             e.Handled = true;
         }
 
@@ -583,8 +582,7 @@ namespace WpfMassSpectrumViewer
                 return;
             }
 
-            var end = e.GetPosition(spectrumCanvas);
-            FinishSpectrumDrag(end);
+            FinishSpectrumDrag(e.GetPosition(spectrumCanvas));
             e.Handled = true;
         }
 
@@ -1001,8 +999,7 @@ namespace WpfMassSpectrumViewer
                 return null;
             }
 
-            int index = CurrentDisplayIndex;
-            index = Math.Clamp(index, 0, _displayScans.Count - 1);
+            int index = Math.Clamp(CurrentDisplayIndex, 0, _displayScans.Count - 1);
             return _displayScans[index];
         }
 
